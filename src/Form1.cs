@@ -518,7 +518,8 @@ namespace Taryfikator
 								// onward.
 								if (KonPolaczenia.CompareTo(pocz) >= 0)
 								{
-									if (PocPolaczenia < pocz) PocPolaczenia = pocz;
+									// The part before pocz stays in PocPolaczenia for the previous period.
+									DateTime PocBiez = PocPolaczenia < pocz ? pocz : PocPolaczenia;
 
 									// jeśli nie określono operatora to spróbuj je doczytać z internetu
 									if (sNrSieci == "" || sNazSieci == "")
@@ -555,7 +556,7 @@ namespace Taryfikator
 									while ((i < TablSiecSuma.Length) && ((sNrSieci != TablSiecSuma[i].Id) || (sNazSieci != TablSiecSuma[i].Nazwa)))
 										i++;
 									if (i < TablSiecSuma.Length)
-										TablSiecSuma[i].Suma += (long)(KonPolaczenia - PocPolaczenia).TotalSeconds;
+										TablSiecSuma[i].Suma += (long)(KonPolaczenia - PocBiez).TotalSeconds;
 									else
 									{
 										TSiecSuma[] tablicatemp = new TSiecSuma[TablSiecSuma.Length + 1];
@@ -564,7 +565,7 @@ namespace Taryfikator
 										TablSiecSuma[TablSiecSuma.Length-1] = new TSiecSuma();
 										TablSiecSuma[TablSiecSuma.Length-1].Nazwa = sNazSieci;
 										TablSiecSuma[TablSiecSuma.Length-1].Id = sNrSieci;
-										TablSiecSuma[TablSiecSuma.Length-1].Suma = (long)(KonPolaczenia - PocPolaczenia).TotalSeconds;
+										TablSiecSuma[TablSiecSuma.Length-1].Suma = (long)(KonPolaczenia - PocBiez).TotalSeconds;
 									}
 								}
 

@@ -509,7 +509,7 @@ namespace Taryfikator
 
 		void Info1(string s)
 		{
-			Form3 f = new Form3();
+			RegulaForm f = new RegulaForm();
 			f.ShowDialog();
 		}
 
