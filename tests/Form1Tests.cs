@@ -135,9 +135,10 @@ namespace Taryfikator.Tests
 			string[] okresy = Okresy();
 			Assert.Contains(Wiersz(Nieokreslony, Nieokreslony, "2:45", 165), okresy[0]);
 			Assert.Contains(Wiersz(Nieokreslony, Nieokreslony, "1:30", 90), okresy[1]);
-			Assert.Equal(5, Polaczenia().Count);
-			Assert.Equal("Incoming", Polaczenia()[2]["rodzaj"].InnerText);
-			Assert.Null(Polaczenia()[2]["numer"]);
+			XmlNodeList polaczenia = Polaczenia();
+			Assert.Equal(5, polaczenia.Count);
+			Assert.Equal("Incoming", polaczenia[2]["rodzaj"].InnerText);
+			Assert.Null(polaczenia[2]["numer"]);
 
 			// A second pass adds no call twice.
 			Wywolaj("policz", true);
