@@ -235,12 +235,13 @@ namespace Taryfikator
 			bool wynik = SieciZInternetuMI.Checked;
 			if (wynik)
 			{
+				System.Net.HttpWebResponse response = null;
 				try
 				{
 					System.Net.HttpWebRequest request =
 						(System.Net.HttpWebRequest)System.Net.WebRequest.Create(
 						string.Format("http://is.eranet.pl/updir/era.cgi?msisdn={0}", ANumer));
-					System.Net.HttpWebResponse response =
+					response =
 						(System.Net.HttpWebResponse)request.GetResponse();
 
 					System.IO.Stream receiveStream = response.GetResponseStream();
@@ -287,6 +288,12 @@ namespace Taryfikator
 				catch
 				{
 					wynik = false;
+				}
+				finally
+				{
+					// Closing the response also closes its stream when reading failed.
+					if (response != null)
+						response.Close();
 				}
 			}
 			return wynik;
@@ -362,6 +369,8 @@ namespace Taryfikator
 					#endregion zestawienie
 
 					bool Modyfikacje = false;
+					// Notes shown above the totals when saving or counting failed.
+					string bledy = "";
 					try
 					{
 						ToLog("lista rozp przed", this.w, LogowanieMI.Checked);
@@ -437,8 +446,8 @@ namespace Taryfikator
 							}
 						}
 						#endregion pętla
-						// Save errors are swallowed, and the summary still uses the in-memory
-						// document.
+						// A save error is shown on the page, and the summary still uses the
+						// in-memory document.
 						if (!nieZapisywac && Modyfikacje)
 							try
 							{
@@ -448,6 +457,7 @@ namespace Taryfikator
 							}
 							catch
 							{
+								bledy = "<p>Nie udało się zapisać połączeń.</p>";
 							}
 
 						#region pętla2
@@ -484,7 +494,7 @@ namespace Taryfikator
 									case idRozpoczecie:
 										// A stored time that does not parse throws into the outer
 										// catch, which ends the summary there. The totals gathered
-										// so far are still shown.
+										// so far are still shown, marked as incomplete.
 										PocPolaczenia = DateTime.Parse(element.InnerText);
 										sPocPolaczenia = element.InnerText;
 										break;
@@ -635,6 +645,7 @@ namespace Taryfikator
 							}
 							catch
 							{
+								bledy = "<p>Nie udało się zapisać połączeń.</p>";
 							}
 						#endregion
 
@@ -643,6 +654,7 @@ namespace Taryfikator
 					}
 					catch
 					{
+						bledy += "<p>Zestawienie niepełne: nie udało się przeglądnąć wszystkich połączeń.</p>";
 					}
 
 					#region wyświetlenie informacji
@@ -657,7 +669,8 @@ namespace Taryfikator
 						numer_własny = "<Brak>";
 					}
 
-					string ss = string.Format("<html><body>Wydzwoniono<hr>w bieżącym okresie rozliczeniowym<br>", numer_własny, pocz);
+					string ss = string.Format("<html><body>Wydzwoniono z numeru {0}<hr>{2}w bieżącym okresie rozliczeniowym {1:d}..<br>",
+						HtmlTekst(numer_własny), pocz, bledy);
 					ss += "<p color=\"red\"><b>";
 					ss += "<table border=\"1\">";
 					foreach(TSiecSuma i in TablSiecSuma)

@@ -211,9 +211,13 @@ namespace Taryfikator
 			w.Flush();  
 		}
 
+		/// <summary>
+		/// Both values stay empty when the reply lacks a label.
+		/// </summary>
 		private void PobierzInfoONumerze(string anumer, out string anumersieci, out string anazwasieci )
 		{
-			anumer = "48600000000";
+			anumersieci = "";
+			anazwasieci = "";
 			//utwórz obiekt żądania
 			HttpWebRequest httpWR;
 			httpWR = (HttpWebRequest)WebRequest.Create(@"http://is.eranet.pl/updir/era.cgi?msisdn="+anumer);
@@ -222,32 +226,41 @@ namespace Taryfikator
 			HttpWebResponse httpWResp;
 			httpWResp = (HttpWebResponse)httpWR.GetResponse();
 
-			//utwórz strumień dla danych otrzymanych z serwera
-			Stream receiveStream = httpWResp.GetResponseStream();
-			
-			//utwórz obiekt kodujący dla znaków
-			System.Text.Encoding encode = System.Text.Encoding.GetEncoding("utf-8");
+			try
+			{
+				//utwórz strumień dla danych otrzymanych z serwera
+				Stream receiveStream = httpWResp.GetResponseStream();
+				
+				//utwórz obiekt kodujący dla znaków
+				System.Text.Encoding encode = System.Text.Encoding.GetEncoding("utf-8");
 
-			StreamReader readStream = new StreamReader( receiveStream, encode );
-			char[] tekst = new char[2560] ;
-			int i=readStream.Read( tekst, 0, tekst.Length);
-			string gotowytekst = new string( tekst, 0, i );
+				StreamReader readStream = new StreamReader( receiveStream, encode );
+				char[] tekst = new char[2560] ;
+				int i=readStream.Read( tekst, 0, tekst.Length);
+				string gotowytekst = new string( tekst, 0, i );
 
-			int j  = gotowytekst.LastIndexOf ("</td><tr><td><b>Kod sieci:</b></td><td>") ;
-			gotowytekst = gotowytekst.Remove(0, j + "</td><tr><td><b>Kod sieci:</b></td><td>".Length );
-			j   = gotowytekst .IndexOf( '<') ;
-			anumersieci = gotowytekst.Substring(0, j);
+				int j  = gotowytekst.LastIndexOf ("</td><tr><td><b>Kod sieci:</b></td><td>") ;
+				if( j == -1 )
+					return ;
+				gotowytekst = gotowytekst.Remove(0, j + "</td><tr><td><b>Kod sieci:</b></td><td>".Length );
+				j   = gotowytekst .IndexOf( '<') ;
+				anumersieci = gotowytekst.Substring(0, j);
 
-			j  = gotowytekst .LastIndexOf ("</td><tr><td><b>Operator:</b></td><td>") ;
-			gotowytekst = gotowytekst.Remove(0, j + "</td><tr><td><b>Operator:</b></td><td>".Length );
-			j   = gotowytekst .IndexOf( '<') ;
-			anazwasieci = gotowytekst.Substring(0, j);
+				j  = gotowytekst .LastIndexOf ("</td><tr><td><b>Operator:</b></td><td>") ;
+				if( j == -1 )
+					return ;
+				gotowytekst = gotowytekst.Remove(0, j + "</td><tr><td><b>Operator:</b></td><td>".Length );
+				j   = gotowytekst .IndexOf( '<') ;
+				anazwasieci = gotowytekst.Substring(0, j);
 
-			//zamknij strumień
-			receiveStream.Close();
-
-			//zamknij odpowiedź
-			httpWResp.Close();
+				//zamknij strumień
+				receiveStream.Close();
+			}
+			finally
+			{
+				//zamknij odpowiedź
+				httpWResp.Close();
+			}
 		}
 
 		/// <summary>
@@ -323,6 +336,8 @@ namespace Taryfikator
 			aDataStartPop = aDataStart.AddMonths( -1 );
 
 			bool zmiana = false;
+			// Notes shown above the totals when saving or counting failed.
+			string bledy = "";
 			try 
 			{
                 ToLog("lista rozp przed", w);
@@ -382,6 +397,7 @@ namespace Taryfikator
 					}
 					catch 
 					{
+						bledy = "<p>Nie udało się zapisać połączeń.</p>";
 					}
 				}
 
@@ -418,13 +434,15 @@ namespace Taryfikator
 						// from 23:59 the day before to 00:01 adds 60 s here.
 						if (aEnd.CompareTo( aDataStart ) >= 0) 
 						{
-							if( aStart < aDataStart ) 
-								aStart = aDataStart ;
-							aTimeTyle += (long) ( aEnd - aStart ).TotalSeconds;
+							// aStart stays as it is for the previous period below.
+							DateTime aStartBiez = aStart;
+							if( aStartBiez < aDataStart ) 
+								aStartBiez = aDataStart ;
+							aTimeTyle += (long) ( aEnd - aStartBiez ).TotalSeconds;
 						}
 						// A call overlapping the previous period is clipped to [aDataStartPop,
-						// aDataStart). The straddling call above also adds 60 s here, so a call is
-						// never counted twice.
+						// aDataStart). The straddling call above also adds 60 s here, its part
+						// before the start, so no part of a call is counted twice.
 						if (aEnd.CompareTo( aDataStartPop ) >= 0 && aStart.CompareTo( aDataStart ) < 0) 
 						{
 							if( aEnd > aDataStart ) 
@@ -443,6 +461,7 @@ namespace Taryfikator
 			}
 			catch 
 			{
+				bledy += "<p>Zestawienie niepełne: nie udało się przeglądnąć wszystkich połączeń.</p>";
 			}
 
 			string aSK = "" ;
@@ -458,7 +477,7 @@ namespace Taryfikator
 				catch
 				{
 					// Shown when the SMS component cannot supply the phone's own number.
-					aSK = "<Brak>" ;
+					aSK = "&lt;Brak&gt;" ;
 				}
 			}
 
@@ -468,7 +487,7 @@ namespace Taryfikator
 				"<body>" +
 
 				"Wydzwoniono z numeru {8}" +
-				"<hr>" +
+				"<hr>{10}" +
 
 				"w poprzednim okresie rozliczeniowym {4}..{5}<br>" +
 				"<p color=\"red\"><b>{1}:{6:00}</b> sekund</p>" +
@@ -486,7 +505,8 @@ namespace Taryfikator
 				aTimeTylePoprzednio % 60,
 				aTimeTyle % 60,
 				aSK,
-				( aDataStart.AddMonths( 1 ) - DateTime.Now.Date ).Days
+				( aDataStart.AddMonths( 1 ) - DateTime.Now.Date ).Days,
+				bledy
 				);
 
 			aLog = null ;

@@ -75,6 +75,24 @@ namespace Taryfikator.Tests
 		}
 
 		/// <summary>
+		/// The page of MainForm, the main window of another version, after its Form1_Load.
+		/// </summary>
+		private static string StronaMainForm()
+		{
+			MainForm f = new MainForm();
+			try
+			{
+				typeof(MainForm).GetMethod("Form1_Load", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { null, EventArgs.Empty });
+				return ((TextBox)typeof(MainForm).GetField("webBrowser1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f)).Text;
+			}
+			finally
+			{
+				f.w.Close();
+				f.Dispose();
+			}
+		}
+
+		/// <summary>
 		/// The summary rows of the current period and of the previous one.
 		/// </summary>
 		private string[] Okresy()
@@ -122,6 +140,7 @@ namespace Taryfikator.Tests
 		public void Zestawienie_SumujeWychodzaceObuOkresowIZapisujeKazdePolaczenie()
 		{
 			// The period starts today: yesterday lies in the previous period.
+			Environment.SetEnvironmentVariable("PHONE_NUMBER", null);
 			Ustaw("rozpoczecieokresu", Dzis.Day);
 			Rejestr(
 				Linia(Dzis.AddMinutes(10), 125, "Outgoing", "+48 601 111 111"),
@@ -133,6 +152,7 @@ namespace Taryfikator.Tests
 			Wywolaj("timer1_Tick", null, EventArgs.Empty);
 
 			string[] okresy = Okresy();
+			Assert.Contains("Wydzwoniono z numeru &lt;Brak&gt;<hr>w bieżącym okresie rozliczeniowym " + Dzis.ToShortDateString() + "..", okresy[0]);
 			Assert.Contains(Wiersz(Nieokreslony, Nieokreslony, "2:45", 165), okresy[0]);
 			Assert.Contains(Wiersz(Nieokreslony, Nieokreslony, "1:30", 90), okresy[1]);
 			XmlNodeList polaczenia = Polaczenia();
@@ -164,6 +184,43 @@ namespace Taryfikator.Tests
 			Wywolaj("timer1_Tick", null, EventArgs.Empty);
 			Assert.Equal("to nie jest XML", File.ReadAllText(PlikXml));
 			Assert.Contains(Wiersz(Nieokreslony, Nieokreslony, "1:01", 61), Okresy()[0]);
+		}
+
+		[Fact]
+		public void Zestawienie_BledyZapisuIOdczytuWidacNaStronie()
+		{
+			Rejestr(Linia(Dzis.AddMinutes(10), 61, "Outgoing", "48601111111"));
+			Directory.CreateDirectory(PlikXml);
+			Uruchom();
+			Wywolaj("timer1_Tick", null, EventArgs.Empty);
+			Directory.Delete(PlikXml);
+			Assert.Contains("<hr><p>Nie udało się zapisać połączeń.</p>w bieżącym", Strona());
+
+			File.WriteAllText(PlikXml, "<połączenia><połączenie><rozpoczęcie>zła data</rozpoczęcie></połączenie></połączenia>");
+			Wywolaj("policz", true);
+			Assert.Contains("<hr><p>Zestawienie niepełne", Strona());
+		}
+
+		[Fact]
+		public void MainForm_LiczyPolaczenieNaPrzelomieOkresowIPokazujeBledy()
+		{
+			Environment.SetEnvironmentVariable("PHONE_NUMBER", null);
+			Ustaw("rozpoczecieokresu", Dzis.Day);
+			DateTime pocz = Dzis.AddSeconds(-30);
+			Rejestr(Linia(pocz, 70, "Outgoing", "48601111111"));
+			// The call is stored already; a stored time after it does not parse.
+			File.WriteAllText(PlikXml, "<połączenia><połączenie><rozpoczęcie>" + pocz + "</rozpoczęcie><rodzaj>Outgoing</rodzaj><zakończenie>" +
+				pocz.AddSeconds(70) + "</zakończenie></połączenie><połączenie><rozpoczęcie>zła data</rozpoczęcie></połączenie></połączenia>");
+			string strona = StronaMainForm();
+			Assert.Contains("z numeru &lt;Brak&gt;<hr><p>Zestawienie niepełne", strona);
+			Assert.Contains("<b>0:30</b>", strona);
+			Assert.Contains("<b>0:40</b>", strona);
+
+			File.Delete(PlikXml);
+			Directory.CreateDirectory(PlikXml);
+			strona = StronaMainForm();
+			Directory.Delete(PlikXml);
+			Assert.Contains("<hr><p>Nie udało się zapisać połączeń.</p>w poprzednim", strona);
 		}
 
 		[Fact]
@@ -227,6 +284,19 @@ namespace Taryfikator.Tests
 			Assert.Equal("Era", polaczenia[1]["siecnazwa"].InnerText);
 			Assert.Null(polaczenia[2]["siecnumer"]);
 			Assert.Null(polaczenia[2]["siecnazwa"]);
+
+			// MainForm's lookup asks for the number given, and a reply without labels gives
+			// empty values.
+			using (MainForm f = new MainForm())
+			{
+				MethodInfo pobierz = typeof(MainForm).GetMethod("PobierzInfoONumerze", BindingFlags.Instance | BindingFlags.NonPublic);
+				object[] argumenty = { "48601111111", null, null };
+				pobierz.Invoke(f, argumenty);
+				Assert.Equal(new object[] { "48601111111", "26001", "Plus" }, argumenty);
+				argumenty = new object[] { "48999000000", null, null };
+				pobierz.Invoke(f, argumenty);
+				Assert.Equal(new object[] { "48999000000", "", "" }, argumenty);
+			}
 		}
 	}
 }
