@@ -41,7 +41,7 @@ namespace Taryfikator
 		private System.Windows.Forms.MenuItem LogowanieMI;
 		private System.Windows.Forms.MainMenu mainMenu1;
 		private OpenNETCF.Win32.RegistryKey reg;
-		private string NazwaXml;
+		private string NazwaLogu;
 		public StreamWriter w = null;
 
 		public class Log
@@ -179,11 +179,10 @@ namespace Taryfikator
 			SieciZInternetuMI.Checked = (string)RegReadDefault("siecizinternetu", System.Boolean.FalseString) == System.Boolean.TrueString;
 			LogowanieMI.Checked = (string)RegReadDefault("logowanie", System.Boolean.FalseString) == System.Boolean.TrueString;
 
-			// This is the path of the debug text log, not of the XML call file.
-			NazwaXml = OpenNETCF.EnvironmentEx.GetFolderPath(OpenNETCF.EnvironmentEx.SpecialFolder.Personal) + "\\Połączenia telefoniczne.log";
+			NazwaLogu = OpenNETCF.EnvironmentEx.GetFolderPath(OpenNETCF.EnvironmentEx.SpecialFolder.Personal) + "\\Połączenia telefoniczne.log";
 
 			if (LogowanieMI.Checked)
-				w = File.AppendText(NazwaXml);
+				w = File.AppendText(NazwaLogu);
 
 			ToLog("---- rozpoczęcie", w, LogowanieMI.Checked);
 
@@ -283,7 +282,6 @@ namespace Taryfikator
 						}
 					}
 					receiveStream.Close();
-					response.Close();
 				}
 				catch
 				{
@@ -336,18 +334,17 @@ namespace Taryfikator
 					LastCount = log.Count;
 					LastTime = log[log.Count-1].StartTime;
 					string name = OpenNETCF.EnvironmentEx.GetFolderPath(OpenNETCF.EnvironmentEx.SpecialFolder.Personal) + "\\Połączenia telefoniczne.xml";
-					// This local shadows the field w, so logging below goes through this.w.
-					XmlDocument w = new XmlDocument();
+					XmlDocument xml = new XmlDocument();
 					bool nieZapisywac = false;
 					try
 					{
 						ToLog("load przed", this.w, LogowanieMI.Checked);
-						w.Load(name);
+						xml.Load(name);
 						ToLog("load po", this.w, LogowanieMI.Checked);
 					}
 					catch
 					{
-						w.LoadXml("<połączenia></połączenia>");
+						xml.LoadXml("<połączenia></połączenia>");
 						// An existing but unreadable file is never overwritten with the fresh
 						// empty document. A missing file starts fresh and can be saved.
 						nieZapisywac = File.Exists(name);
@@ -364,8 +361,8 @@ namespace Taryfikator
 					if (pocz > DateTime.Now.Date)
 						pocz = pocz.AddMonths(-1);
 					// Start of the previous period, one month before pocz. The previous period
-					// runs from koncPop to pocz.
-					DateTime koncPop = pocz.AddMonths(-1);
+					// runs from poczPop to pocz.
+					DateTime poczPop = pocz.AddMonths(-1);
 					#endregion zestawienie
 
 					bool Modyfikacje = false;
@@ -374,7 +371,7 @@ namespace Taryfikator
 					try
 					{
 						ToLog("lista rozp przed", this.w, LogowanieMI.Checked);
-						XmlNodeList TablePP = w.GetElementsByTagName(idRozpoczecie);
+						XmlNodeList ListaRozpoczec = xml.GetElementsByTagName(idRozpoczecie);
 						ToLog("lista rozp po", this.w, LogowanieMI.Checked);
 						DateTime licznik = System.DateTime.Now;
 						#region pętla
@@ -390,12 +387,12 @@ namespace Taryfikator
 
 							Application.DoEvents();
 
-							ToLog(string.Format("szuk {0}/{1}/{2} przed", i, log.Count, TablePP.Count), this.w, this.LogowanieMI.Checked);
-							int n = TablePP.Count - 1;
+							ToLog(string.Format("szuk {0}/{1}/{2} przed", i, log.Count, ListaRozpoczec.Count), this.w, this.LogowanieMI.Checked);
+							int n = ListaRozpoczec.Count - 1;
 							// Calls are matched to stored ones by start time text alone, searching
 							// from the newest stored entry. That text depends on the device's date
 							// format.
-							while (n >= 0 && TablePP[n].InnerText != log[i].StartTime.ToString())
+							while (n >= 0 && ListaRozpoczec[n].InnerText != log[i].StartTime.ToString())
 								n--;
 
 							ToLog("szuk {0} po", this.w, this.LogowanieMI.Checked);
@@ -404,45 +401,45 @@ namespace Taryfikator
 							{
 								Modyfikacje = true;
 
-								XmlElement connection = w.CreateElement(idPolaczenie);
-								XmlElement start = w.CreateElement(idRozpoczecie);
-								start.InnerText = log[i].StartTime.ToString();
-								connection.AppendChild(start);
-								start = w.CreateElement(idRodzaj);
-								start.InnerText = log[i].CallType.ToString();
-								connection.AppendChild(start);
-								start = w.CreateElement(idZakonczenie);
-								start.InnerText = log[i].EndTime.ToString();
-								connection.AppendChild(start);
+								XmlElement connection = xml.CreateElement(idPolaczenie);
+								XmlElement pole = xml.CreateElement(idRozpoczecie);
+								pole.InnerText = log[i].StartTime.ToString();
+								connection.AppendChild(pole);
+								pole = xml.CreateElement(idRodzaj);
+								pole.InnerText = log[i].CallType.ToString();
+								connection.AppendChild(pole);
+								pole = xml.CreateElement(idZakonczenie);
+								pole.InnerText = log[i].EndTime.ToString();
+								connection.AppendChild(pole);
 
-								start = w.CreateElement(idNazwa);
-								start.InnerText = log[i].Name;
-								connection.AppendChild(start);
+								pole = xml.CreateElement(idNazwa);
+								pole.InnerText = log[i].Name;
+								connection.AppendChild(pole);
 
 								if (log[i].Number != null)
 								{
-									start = w.CreateElement(idNumer);
-									start.InnerText = log[i].Number;
-									connection.AppendChild(start);
+									pole = xml.CreateElement(idNumer);
+									pole.InnerText = log[i].Number;
+									connection.AppendChild(pole);
 
-									string s, s2;
+									string nrSieci, nazwaSieci;
 									// When the lookup fails, the call is stored without operator
 									// elements, so the second pass tries again.
-									if (PobierzInfoONumerze(CzystyNumer(log[i].Number), out s, out s2))
+									if (PobierzInfoONumerze(CzystyNumer(log[i].Number), out nrSieci, out nazwaSieci))
 									{
-										start = w.CreateElement(idSiecNr);
-										start.InnerText = s;
-										connection.AppendChild(start);
-										start = w.CreateElement(idSiecNazwa);
-										start.InnerText = s2;
-										connection.AppendChild(start);
+										pole = xml.CreateElement(idSiecNr);
+										pole.InnerText = nrSieci;
+										connection.AppendChild(pole);
+										pole = xml.CreateElement(idSiecNazwa);
+										pole.InnerText = nazwaSieci;
+										connection.AppendChild(pole);
 									}
 									else
 										ToLog(string.Format("Nie udało się sprawdzić sieci dla {0}", log[i].Number), this.w, LogowanieMI.Checked);
 								}
 
 
-								w.DocumentElement.AppendChild(connection);
+								xml.DocumentElement.AppendChild(connection);
 							}
 						}
 						#endregion pętla
@@ -452,7 +449,7 @@ namespace Taryfikator
 							try
 							{
 								ToLog("save przed", this.w, LogowanieMI.Checked);
-								w.Save(name);
+								xml.Save(name);
 								ToLog("save po", this.w, LogowanieMI.Checked);
 							}
 							catch
@@ -462,7 +459,7 @@ namespace Taryfikator
 
 						#region pętla2
 						ToLog("lista polaczen przed", this.w, LogowanieMI.Checked);
-						XmlNodeList Table = w.GetElementsByTagName(idPolaczenie);
+						XmlNodeList Table = xml.GetElementsByTagName(idPolaczenie);
 						ToLog("lista polaczen po", this.w, LogowanieMI.Checked);
 						int itab = 0;
 						licznik = System.DateTime.Now;
@@ -485,7 +482,7 @@ namespace Taryfikator
 							string sKonPolaczenia = null;
 							XmlNode nSieciNumer = null;
 							XmlNode nSieciNazwa = null;
-							string sNrPoStart = null; // przy braku ewentualnie pobranych informacji
+							string sNumer = null; // przy braku ewentualnie pobranych informacji
 
 							foreach (XmlNode element in polaczenie.ChildNodes)
 							{
@@ -514,7 +511,7 @@ namespace Taryfikator
 										nSieciNazwa = element;
 										break;
 									case idNumer:
-										sNrPoStart = element.InnerText;
+										sNumer = element.InnerText;
 										break;
 								}
 							}
@@ -534,18 +531,18 @@ namespace Taryfikator
 									// jeśli nie określono operatora to spróbuj je doczytać z internetu
 									if (sNrSieci == "" || sNazSieci == "")
 									{
-										if (sNrPoStart != null &&
-											PobierzInfoONumerze(CzystyNumer(sNrPoStart), out sNrSieci, out sNazSieci))
+										if (sNumer != null &&
+											PobierzInfoONumerze(CzystyNumer(sNumer), out sNrSieci, out sNazSieci))
 										{
 											if (nSieciNumer == null)
 											{
-												nSieciNumer = w.CreateElement(idSiecNr);
+												nSieciNumer = xml.CreateElement(idSiecNr);
 												polaczenie.AppendChild(nSieciNumer);
 											}
 											nSieciNumer.InnerText = sNrSieci;
 											if (nSieciNazwa == null)
 											{
-												nSieciNazwa = w.CreateElement(idSiecNazwa);
+												nSieciNazwa = xml.CreateElement(idSiecNazwa);
 												polaczenie.AppendChild(nSieciNazwa);
 											}
 											nSieciNazwa.InnerText = sNazSieci;
@@ -553,7 +550,7 @@ namespace Taryfikator
 										}
 										else
 										{
-											ToLog(string.Format("Nie udało się sprawdzić sieci dla {0}", sNrPoStart), 
+											ToLog(string.Format("Nie udało się sprawdzić sieci dla {0}", sNumer), 
 												this.w, LogowanieMI.Checked);
 											sNrSieci = idNieokreslony;
 											sNazSieci = idNieokreslony;
@@ -580,26 +577,26 @@ namespace Taryfikator
 								}
 
 								// Counted in the previous period, with both ends clipped to the
-								// range koncPop to pocz.
-								if (KonPolaczenia.CompareTo(koncPop) >= 0 && PocPolaczenia.CompareTo(pocz) < 0)
+								// range poczPop to pocz.
+								if (KonPolaczenia.CompareTo(poczPop) >= 0 && PocPolaczenia.CompareTo(pocz) < 0)
 								{
 									if (KonPolaczenia > pocz) KonPolaczenia = pocz;
-									if (PocPolaczenia < koncPop) PocPolaczenia = koncPop;
+									if (PocPolaczenia < poczPop) PocPolaczenia = poczPop;
 
 									// jeśli nie określono operatora to spróbuj je doczytać z internetu
 									if (sNrSieci == "" || sNazSieci == "")
 									{
-										if (sNrPoStart != null && PobierzInfoONumerze(CzystyNumer(sNrPoStart), out sNrSieci, out sNazSieci))
+										if (sNumer != null && PobierzInfoONumerze(CzystyNumer(sNumer), out sNrSieci, out sNazSieci))
 										{
 											if (nSieciNumer == null)
 											{
-												nSieciNumer = w.CreateElement(idSiecNr);
+												nSieciNumer = xml.CreateElement(idSiecNr);
 												polaczenie.AppendChild(nSieciNumer);
 											}
 											nSieciNumer.InnerText = sNrSieci;
 											if (nSieciNazwa == null)
 											{
-												nSieciNazwa = w.CreateElement(idSiecNazwa);
+												nSieciNazwa = xml.CreateElement(idSiecNazwa);
 												polaczenie.AppendChild(nSieciNazwa);
 											}
 											nSieciNazwa.InnerText = sNazSieci;
@@ -607,7 +604,7 @@ namespace Taryfikator
 										}
 										else
 										{
-											ToLog(string.Format("Nie udało się sprawdzić sieci dla {0}", sNrPoStart),
+											ToLog(string.Format("Nie udało się sprawdzić sieci dla {0}", sNumer),
 												this.w, LogowanieMI.Checked);
 											sNrSieci = idNieokreslony;
 											sNazSieci = idNieokreslony;
@@ -640,7 +637,7 @@ namespace Taryfikator
 							try
 							{
 								ToLog("save1 przed", this.w, LogowanieMI.Checked);
-								w.Save(name);
+								xml.Save(name);
 								ToLog("save1 po", this.w, LogowanieMI.Checked);
 							}
 							catch
@@ -650,7 +647,7 @@ namespace Taryfikator
 						#endregion
 
 						ToLog("lista polaczen koniec", this.w, LogowanieMI.Checked);
-						w = null;
+						xml = null;
 					}
 					catch
 					{
@@ -669,23 +666,23 @@ namespace Taryfikator
 						numer_własny = "<Brak>";
 					}
 
-					string ss = string.Format("<html><body>Wydzwoniono z numeru {0}<hr>{2}w bieżącym okresie rozliczeniowym {1:d}..<br>",
+					string strona = string.Format("<html><body>Wydzwoniono z numeru {0}<hr>{2}w bieżącym okresie rozliczeniowym {1:d}..<br>",
 						HtmlTekst(numer_własny), pocz, bledy);
-					ss += "<p color=\"red\"><b>";
-					ss += "<table border=\"1\">";
-					foreach(TSiecSuma i in TablSiecSuma)
-						ss += string.Format("<tr><td>{0}</td><td>{1}</td><td align=\"right\">{2}:{3:00}</td><td align=\"right\">{4}</td></tr>",
-							HtmlTekst(i.Nazwa), HtmlTekst(i.Id), i.Suma / 60, i.Suma % 60, i.Suma);
-					ss += string.Format("</table></b></p><hr>w poprzednim okresie rozliczeniowym {0}..{1}<br>",
-						koncPop.ToShortDateString(), pocz.ToShortDateString());
-					ss += "<p color=\"red\"><b>";
-					ss += "<table border=\"1\">";
-					foreach(TSiecSuma i in TablSiecSumaPop)
-						ss += string.Format("<tr><td>{0}</td><td>{1}</td><td align=\"right\">{2}:{3:00}</td><td align=\"right\">{4}</td></tr>",
-							HtmlTekst(i.Nazwa), HtmlTekst(i.Id), i.Suma / 60, i.Suma % 60, i.Suma);
-					ss += "</table>";
+					strona += "<p color=\"red\"><b>";
+					strona += "<table border=\"1\">";
+					foreach(TSiecSuma suma in TablSiecSuma)
+						strona += string.Format("<tr><td>{0}</td><td>{1}</td><td align=\"right\">{2}:{3:00}</td><td align=\"right\">{4}</td></tr>",
+							HtmlTekst(suma.Nazwa), HtmlTekst(suma.Id), suma.Suma / 60, suma.Suma % 60, suma.Suma);
+					strona += string.Format("</table></b></p><hr>w poprzednim okresie rozliczeniowym {0}..{1}<br>",
+						poczPop.ToShortDateString(), pocz.ToShortDateString());
+					strona += "<p color=\"red\"><b>";
+					strona += "<table border=\"1\">";
+					foreach(TSiecSuma suma in TablSiecSumaPop)
+						strona += string.Format("<tr><td>{0}</td><td>{1}</td><td align=\"right\">{2}:{3:00}</td><td align=\"right\">{4}</td></tr>",
+							HtmlTekst(suma.Nazwa), HtmlTekst(suma.Id), suma.Suma / 60, suma.Suma % 60, suma.Suma);
+					strona += "</table>";
 
-					webBrowser1.DocumentText = ss + "</b></p></p></body></html>";
+					webBrowser1.DocumentText = strona + "</b></p></p></body></html>";
 					#endregion
 
 				}
@@ -718,7 +715,7 @@ namespace Taryfikator
 		private void menuItem2_Click(object sender, System.EventArgs e)
 		{
 			Form2 F = new Form2();
-			F.numericUpDown1.Value = RozpoczecieOkresu;                                                                                 
+			F.numericUpDown1.Value = RozpoczecieOkresu;
 			if (F.ShowDialog() == DialogResult.OK)
 			{
 				RozpoczecieOkresu = decimal.ToInt32(F.numericUpDown1.Value);
@@ -751,7 +748,7 @@ namespace Taryfikator
 
 			// The log is reopened in append mode, so earlier entries are kept.
 			if (LogowanieMI.Checked)
-				w = File.AppendText(NazwaXml);
+				w = File.AppendText(NazwaLogu);
 			else
 				if (w != null)
 					w.Close();
