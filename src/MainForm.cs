@@ -122,7 +122,7 @@ namespace Taryfikator
 			this.Controls.Add(this.webBrowser1);
 			this.Menu = this.mainMenu1;
 			this.Text = "Taryfikator";
-			this.Load += new System.EventHandler(this.Form1_Load);
+			this.Load += new System.EventHandler(this.MainForm_Load);
 
 		}
 		#endregion
@@ -135,7 +135,7 @@ namespace Taryfikator
 			Application.Run(new MainForm());
 		}
 
-		private void Form1_Load(object sender, System.EventArgs e)
+		private void MainForm_Load(object sender, System.EventArgs e)
 		{
 			// On first run the key does not exist yet, so it is created and then reopened for
 			// writing.
@@ -304,7 +304,7 @@ namespace Taryfikator
 			XmlDocument xml = new XmlDocument();
 			// Stops the parser from fetching external entities or DTDs named in the file.
 			xml.XmlResolver = null;
-			bool nowy = false;
+			bool nieZapisywac = false;
 			try 
 			{
 				ToLog("load przed", w);
@@ -314,10 +314,10 @@ namespace Taryfikator
 			catch 
 			{
 				xml.LoadXml("<połączenia></połączenia>");
-				// nowy is true only when the file exists but could not be parsed. The save at the
-				// guarded step is then skipped, so an unreadable file is never overwritten with a
-				// document holding only the current call log.
-				nowy = File.Exists(aSciezka);
+				// True only when the file exists but could not be parsed. The save below is then
+				// skipped, so an unreadable file is never overwritten with a document holding only
+				// the current call log.
+				nieZapisywac = File.Exists(aSciezka);
 			}
 
 			// potem sobie liczymy
@@ -351,7 +351,7 @@ namespace Taryfikator
                 	Application.DoEvents();
                     ToLog( string.Format("szuk {0}/{1}/{2} przed", i, aLog.Count, aListaZapisanychPolaczen.Count ), w ) ;
                     int lenLista = aListaZapisanychPolaczen.Count;
-				    var k = 0;
+				    int k = 0;
 				    bool szukajZnaleziono = false;
                     while ((k < lenLista) && (!szukajZnaleziono))
                     {
@@ -387,7 +387,7 @@ namespace Taryfikator
 					}
 				}
 
-				if( !nowy && zmiana) 
+				if( !nieZapisywac && zmiana) 
 				{
 					try 
 					{
@@ -404,23 +404,23 @@ namespace Taryfikator
                 ToLog("lista polaczen przed", w);
 				XmlNodeList aListaPolaczen = xml.GetElementsByTagName( idPolaczenie );
                 ToLog("lista polaczen po", w);
-				foreach (XmlNode celement in aListaPolaczen) 
+				foreach (XmlNode aPolaczenie in aListaPolaczen) 
 				{
 					string acType = null ;
 					// If an element is missing, its time defaults to now.
 					DateTime aStart = DateTime.Now, aEnd = DateTime.Now;
-					foreach (XmlNode celelement in celement.ChildNodes) 
+					foreach (XmlNode aElement in aPolaczenie.ChildNodes) 
 					{
-						switch (celelement.Name) 
+						switch (aElement.Name) 
 						{
 							case idRozpoczecie:
-								aStart = DateTime.Parse( celelement.InnerText );
+								aStart = DateTime.Parse( aElement.InnerText );
 								break;
 							case idZakonczenie:
-								aEnd = DateTime.Parse( celelement.InnerText ) ;
+								aEnd = DateTime.Parse( aElement.InnerText ) ;
 								break;
 							case idRodzaj:
-								acType = celelement.InnerText ;
+								acType = aElement.InnerText ;
 								break;
 						}
 					}
@@ -519,7 +519,7 @@ namespace Taryfikator
 				// The timer stays off while policz runs, so a tick cannot start a second count
 				// during DoEvents. The finally block turns it back on even if counting throws.
 				timer1.Enabled = false;
-				policz();;
+				policz();
 			}
 			finally 
 			{

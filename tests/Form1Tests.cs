@@ -75,14 +75,14 @@ namespace Taryfikator.Tests
 		}
 
 		/// <summary>
-		/// The page of MainForm, the main window of another version, after its Form1_Load.
+		/// The page of MainForm, the main window of another version, after its MainForm_Load.
 		/// </summary>
 		private static string StronaMainForm()
 		{
 			MainForm f = new MainForm();
 			try
 			{
-				typeof(MainForm).GetMethod("Form1_Load", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { null, EventArgs.Empty });
+				typeof(MainForm).GetMethod("MainForm_Load", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(f, new object[] { null, EventArgs.Empty });
 				return ((TextBox)typeof(MainForm).GetField("webBrowser1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f)).Text;
 			}
 			finally
